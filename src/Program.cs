@@ -31,7 +31,8 @@ namespace VBMetaKeysExtractor
 
                     var iHeader = bReader.ReadInt32();
                     // 1048576 is 0x00100000, stored little-endian as the bytes 00 00 10 00.
-                    if (iHeader == 1048576)
+                    // A header needs the 30 name bytes before it, so one nearer the start is passed over.
+                    if (iHeader == 1048576 && bReader.BaseStream.Position >= 34)
                     {
                         bReader.BaseStream.Seek(-34, SeekOrigin.Current); // -30 name, -4 header
 

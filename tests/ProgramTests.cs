@@ -38,7 +38,8 @@ namespace VBMetaKeysExtractor.Tests
             var strDir = NewFolder();
             var strImage = Path.Combine(strDir, "vbmeta.img");
             var bShort = Key("tail", 100);
-            var bNoName = Enumerable.Repeat((byte)'a', 30).Concat(new byte[] { 0, 0, 16, 0 });
+            // A header at the very start has no room for a name before it.
+            var bNoName = new byte[] { 0, 0, 16, 0 }.Concat(Enumerable.Repeat((byte)'a', 30)).Concat(new byte[] { 0, 0, 16, 0 });
             File.WriteAllBytes(strImage, bNoName.Concat(Key("../x", 1028)).Concat(bShort).ToArray());
             Run(strImage);
             Assert.Equal(bShort.Skip(30), File.ReadAllBytes(Path.Combine(strDir, "tail_key.bin")));
