@@ -37,8 +37,8 @@ namespace VBMetaKeysExtractor
                         bReader.BaseStream.Seek(-34, SeekOrigin.Current); // -30 name, -4 header
 
                         var bName = bReader.ReadBytes(30);
-                        var bLen = bName.Count(a => a == 0);
-                        if (bLen > 10) // probably <set_string>
+                        var iZeroCount = bName.Count(a => a == 0);
+                        if (iZeroCount > 10) // probably <set_string>
                         {
                             var strName = Encoding.Default.GetString(bName.Where(a => a != 0).ToArray());
                             var strFile = Path.Combine(strPath, strName + "_key.bin");
